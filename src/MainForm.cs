@@ -510,7 +510,6 @@ namespace BlockPuzzleGame
                 ApplyPhysics(currentState);
                 CalculateBestMove();
                 UpdateUI();
-                lblInfo.Text = "最优解已计算完成，绿色边框显示需要移动的方块";
             }
         }
 
