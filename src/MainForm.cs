@@ -49,6 +49,9 @@ namespace BlockPuzzleGame
             InitializeGame();
             KeyPreview = true;
             KeyDown += MainForm_KeyDown;
+            // Mono's buttons click when Space is released even if its press was handled above, so
+            // the release is taken here too and Space toggles edit mode once.
+            KeyUp += (sender, e) => e.Handled = e.KeyCode == Keys.Space;
         }
 
         private void InitializeComponent()
@@ -539,6 +542,13 @@ namespace BlockPuzzleGame
                 lblInfo.Text = "已选择：特殊方块（右端点）";
                 e.Handled = true;
             }
+        }
+
+        // A focused button would take Enter as its own click, so Enter is passed on to
+        // MainForm_KeyDown instead.
+        protected override bool ProcessDialogKey(Keys keyData)
+        {
+            return keyData != Keys.Return && base.ProcessDialogKey(keyData);
         }
 
         private void BtnNext_Click(object sender, EventArgs e)
