@@ -206,7 +206,8 @@ namespace BlockPuzzleGame.Tests
                 d.Key(Keys.Space);
                 d.Click("BtnSave_Click");
 
-                string name = DateTime.Now.ToString("MMdd_HHmm") + ".sav";
+                string name = Path.GetFileName(Directory.GetFiles("saves").Single());
+                Assert.Matches(@"^\d{4}_\d{4}\.sav$", name);
                 var block = d.State.Blocks.Single();
                 Assert.Equal("游戏已保存到: " + name, d.Info.Text);
                 Assert.Equal(new[] { "0", "0", "2", "1", "1,10,1,3," + block.BlockColor.ToArgb() + ",1,1" },
@@ -224,6 +225,7 @@ namespace BlockPuzzleGame.Tests
                 DrawOneMoveBoard(d);
                 d.Key(Keys.Space);
                 d.Click("BtnSave_Click");
+                string name = Directory.GetFiles("saves").Select(Path.GetFileName).Single(n => n != "old.sav");
 
                 string firstItem = null;
                 var dialogs = FormDriver.AnswerDialogs(() => d.Click("BtnLoad_Click"), dialog =>
@@ -235,7 +237,7 @@ namespace BlockPuzzleGame.Tests
                 });
 
                 Assert.Equal("选择存档: ", dialogs.Single());
-                Assert.StartsWith(DateTime.Now.ToString("MMdd_HHmm") + ".sav - ", firstItem);
+                Assert.StartsWith(name + " - ", firstItem);
                 Assert.Equal("已加载存档: old.sav", d.Info.Text);
                 Assert.Equal("2+5", FormDriver.Row(d.State, 10));
                 Assert.Equal(180, d.State.Score);

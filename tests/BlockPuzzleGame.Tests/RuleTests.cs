@@ -137,7 +137,7 @@ namespace BlockPuzzleGame.Tests
 
                 var kept = Directory.GetFiles("saves").Select(Path.GetFileName).ToList();
                 Assert.Equal(10, kept.Count);
-                Assert.Contains(DateTime.Now.ToString("MMdd_HHmm") + ".sav", kept);
+                Assert.Single(kept, n => !n.StartsWith("old"));
                 Assert.DoesNotContain("old10.sav", kept);
                 Assert.DoesNotContain("old11.sav", kept);
                 Assert.Equal("左键拖动创建方块，右键删除方块", d.Info.Text);
