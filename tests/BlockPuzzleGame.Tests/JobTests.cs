@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -129,7 +130,7 @@ namespace BlockPuzzleGame.Tests
                 Assert.Null(d.Preview);
                 Assert.Empty(d.Moves);
                 Assert.True(d.IsEditMode);
-                Assert.Single(d.Get<System.Collections.Generic.List<GameState>>("history"));
+                Assert.Single(d.Get<List<GameState>>("history"));
                 d.RightClick(9, 2);
                 d.Draw(9, 4, 4);
                 d.Key(Keys.Space);
@@ -153,7 +154,7 @@ namespace BlockPuzzleGame.Tests
                 Assert.Equal("2+1", FormDriver.Row(d.State, 9));
                 Assert.Equal(2, d.Moves[3]);
                 Assert.Equal(90, d.Preview.Score);
-                Assert.Empty(d.Get<System.Collections.Generic.List<GameState>>("history"));
+                Assert.Empty(d.Get<List<GameState>>("history"));
             }
         }
 
@@ -188,7 +189,7 @@ namespace BlockPuzzleGame.Tests
 
                 Assert.Empty(d.State.Blocks);
                 Assert.Equal(0, d.State.Score);
-                Assert.Empty(d.Get<System.Collections.Generic.List<GameState>>("history"));
+                Assert.Empty(d.Get<List<GameState>>("history"));
                 Assert.Equal("得分: 0", d.Get<Label>("lblScore").Text);
                 d.Draw(10, 0, 0);
                 Assert.Equal(1, d.State.Blocks.Single().Id);
