@@ -1299,11 +1299,11 @@ namespace BlockPuzzleGame
 
         /// <summary>
         /// The block must lie inside columns 0 to 8, and each of its cells must be empty or already
-        /// hold its own id. The row is not checked, so this relies on Row being between 0 and 11.
+        /// hold its own id. A block pushed above the top (row -1) cannot move.
         /// </summary>
         private bool IsValidPosition(GameState state, Block block)
         {
-            if (block.Col < 0 || block.Col + block.Length > GRID_WIDTH) return false;
+            if (block.Row < 0 || block.Col < 0 || block.Col + block.Length > GRID_WIDTH) return false;
             for (int i = 0; i < block.Length; i++)
             {
                 int col = block.Col + i;

@@ -100,11 +100,12 @@ namespace BlockPuzzleGame.Tests
         }
 
         [Fact]
-        public void Deadlock_IsWarnedInADialogAndInRed_AndNextThenEndsTheGame()
+        public void Deadlock_IsWarnedInADialogAndInRed_AndNextThenEndsTheGame_AndEditingGoesOn()
         {
             using (var d = new FormDriver())
             {
                 DrawDeadlockBoard(d);
+                d.Draw(11, 0, 6);
                 var dialogs = FormDriver.AnswerDialogs(() => d.Key(Keys.Space));
 
                 Assert.StartsWith("死局警告: 检测到死局", dialogs.Single());
@@ -114,6 +115,10 @@ namespace BlockPuzzleGame.Tests
 
                 dialogs = FormDriver.AnswerDialogs(() => d.Key(Keys.Return));
                 Assert.Equal(4, dialogs.Count(t => t == "游戏结束: 游戏结束！方块溢出棋盘！"));
+
+                // The blocks above the top stay; finishing the edit still searches a move.
+                FormDriver.AnswerDialogs(() => d.Key(Keys.Space));
+                Assert.NotNull(d.Preview);
             }
         }
 
