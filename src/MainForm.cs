@@ -412,9 +412,9 @@ namespace BlockPuzzleGame
                 int length = endCol - startCol + 1;
 
                 // A block is created only when the press and release are in the same row and span
-                // at most 7 cells. Dragging in either direction works, since start and end columns
-                // are ordered.
-                if (drawStart.Y == row && length <= 7)
+                // at most 7 empty cells. Dragging in either direction works, since start and end
+                // columns are ordered.
+                if (drawStart.Y == row && length <= 7 && Enumerable.Range(startCol, length).All(c => currentState.Grid[row, c] == 0))
                 {
                     var block = new Block
                     {
@@ -1603,6 +1603,9 @@ namespace BlockPuzzleGame
         // 从文件加载游戏状态
         private bool LoadGameState(string filePath)
         {
+            // A file that fails part way leaves the board and the next id as they were.
+            var stateBefore = currentState.Clone();
+            int nextBlockIdBefore = nextBlockId;
             try
             {
                 using (StreamReader reader = new StreamReader(filePath, Encoding.UTF8))
@@ -1643,6 +1646,8 @@ namespace BlockPuzzleGame
             }
             catch (Exception ex)
             {
+                currentState = stateBefore;
+                nextBlockId = nextBlockIdBefore;
                 MessageBox.Show("加载失败: " + ex.Message, "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return false;
             }
@@ -1765,6 +1770,7 @@ namespace BlockPuzzleGame
                         UpdateUI();
                     }
                 }
+                loadForm.Dispose();
             }
             catch (Exception ex)
             {
