@@ -230,18 +230,18 @@ namespace BlockPuzzleGame
             {
                 // The lines are drawn to 9 × 40 = 360 and 12 × 40 = 480 pixels, which fits inside
                 // the 362 × 482 panel with its border.
-                g.DrawLine(Pens.Gray, 0, i * CELL_SIZE, 9 * CELL_SIZE, i * CELL_SIZE);
+                g.DrawLine(Pens.Gray, 0, i * CELL_SIZE, GRID_WIDTH * CELL_SIZE, i * CELL_SIZE);
             }
             for (int j = 0; j <= GRID_WIDTH; j++)
             {
-                g.DrawLine(Pens.Gray, j * CELL_SIZE, 0, j * CELL_SIZE, 12 * CELL_SIZE);
+                g.DrawLine(Pens.Gray, j * CELL_SIZE, 0, j * CELL_SIZE, GRID_HEIGHT * CELL_SIZE);
             }
 
             // 绘制底部填充区域（第11行，索引从0开始）
             SolidBrush bottomBrush = new SolidBrush(Color.FromArgb(50, 255, 255, 0));
             // Row 11 is tinted as the input row, where new blocks are entered and which gravity
             // never fills.
-            g.FillRectangle(bottomBrush, 0, 11 * CELL_SIZE, 9 * CELL_SIZE, CELL_SIZE);
+            g.FillRectangle(bottomBrush, 0, 11 * CELL_SIZE, GRID_WIDTH * CELL_SIZE, CELL_SIZE);
 
             // 绘制方块
             foreach (var block in state.Blocks)
@@ -484,7 +484,7 @@ namespace BlockPuzzleGame
 
         private void RebuildGrid()
         {
-            currentState.Grid = new int[12, 9];
+            currentState.Grid = new int[GRID_HEIGHT, GRID_WIDTH];
             foreach (var block in currentState.Blocks)
             {
                 for (int i = 0; i < block.Length; i++)
@@ -1314,7 +1314,7 @@ namespace BlockPuzzleGame
 
         private void RebuildGridForState(GameState state)
         {
-            state.Grid = new int[12, 9];
+            state.Grid = new int[GRID_HEIGHT, GRID_WIDTH];
             foreach (var block in state.Blocks)
             {
                 for (int i = 0; i < block.Length; i++)
@@ -1351,13 +1351,13 @@ namespace BlockPuzzleGame
             for (int row = 0; row < 11; row++)
             {
                 int filledCount = 0;
-                for (int col = 0; col < 9; col++)
+                for (int col = 0; col < GRID_WIDTH; col++)
                 {
                     if (state.Grid[row, col] != 0) filledCount++;
                 }
                 
                 // 满行：大奖励
-                if (filledCount == 9)
+                if (filledCount == GRID_WIDTH)
                 {
                     score += 200;
                 }
@@ -1394,16 +1394,16 @@ namespace BlockPuzzleGame
             // 4. 高度惩罚（越低越好）- 但优先级低于填充奖励
             int totalHeight = 0;
             int maxHeight = 0;
-            for (int col = 0; col < 9; col++)
+            for (int col = 0; col < GRID_WIDTH; col++)
             {
                 int colHeight = 0;
-                for (int row = 0; row < 12; row++)
+                for (int row = 0; row < GRID_HEIGHT; row++)
                 {
                     if (state.Grid[row, col] != 0)
                     {
                         // A column's height counts from the bottom edge. A top cell in row 11
                         // gives height 1, and a top cell in row 0 gives 12.
-                        colHeight = 12 - row;
+                        colHeight = GRID_HEIGHT - row;
                         break;
                     }
                 }
@@ -1412,7 +1412,7 @@ namespace BlockPuzzleGame
             }
             
             // Integer division truncates, so a total height of 17 gives an average of 1.
-            int avgHeight = totalHeight / 9;
+            int avgHeight = totalHeight / GRID_WIDTH;
             // 平均高度惩罚
             score -= avgHeight * 8;
             
@@ -1425,14 +1425,14 @@ namespace BlockPuzzleGame
             }
 
             // 5. 列高度一致性
-            int[] columnHeights = new int[9];
-            for (int col = 0; col < 9; col++)
+            int[] columnHeights = new int[GRID_WIDTH];
+            for (int col = 0; col < GRID_WIDTH; col++)
             {
-                for (int row = 0; row < 12; row++)
+                for (int row = 0; row < GRID_HEIGHT; row++)
                 {
                     if (state.Grid[row, col] != 0)
                     {
-                        columnHeights[col] = 12 - row;
+                        columnHeights[col] = GRID_HEIGHT - row;
                         break;
                     }
                 }
@@ -1450,11 +1450,11 @@ namespace BlockPuzzleGame
             // 6. 空洞惩罚（方块下方有空格）
             int holeHeight1 = 0;  // 方块下方前两格的空洞
             int holeHeight2 = 0;  // 更深的空洞
-            for (int col = 0; col < 9; col++)
+            for (int col = 0; col < GRID_WIDTH; col++)
             {
                 bool foundBlock = false;
                 int holesInColumn = 0;
-                for (int row = 0; row < 12; row++)
+                for (int row = 0; row < GRID_HEIGHT; row++)
                 {
                     if (state.Grid[row, col] != 0)
                     {
@@ -1488,14 +1488,14 @@ namespace BlockPuzzleGame
                 {
                     // A special block in row 11 costs 3, and one in row 0 costs 36, so lower
                     // positions score higher.
-                    int heightFactor = 12 - block.Row;
+                    int heightFactor = GRID_HEIGHT - block.Row;
                     score -= heightFactor * 3;
                 }
             }
 
             // 8. 空列过多的惩罚
             int emptyColumns = 0;
-            for (int col = 0; col < 9; col++)
+            for (int col = 0; col < GRID_WIDTH; col++)
             {
                 bool isEmpty = true;
                 for (int row = 0; row < 11; row++)
@@ -1520,7 +1520,7 @@ namespace BlockPuzzleGame
             {
                 int consecutiveFilled = 0;
                 bool inFilledRun = false;
-                for (int col = 0; col < 9; col++)
+                for (int col = 0; col < GRID_WIDTH; col++)
                 {
                     if (state.Grid[row, col] != 0)
                     {
