@@ -308,11 +308,11 @@ namespace BlockPuzzleGame
                 {
                     // End point 0 marks the leftmost cell and 1 the rightmost, the same cell
                     // ClearLine keeps longest.
-                    int endCol_special = block.SpecialEndPoint == 0 ? block.Col : block.Col + block.Length - 1;
+                    int specialEndCol = block.SpecialEndPoint == 0 ? block.Col : block.Col + block.Length - 1;
                     
-                    if (endCol_special >= 0 && endCol_special < GRID_WIDTH && block.Row >= 0 && block.Row < GRID_HEIGHT)
+                    if (specialEndCol >= 0 && specialEndCol < GRID_WIDTH && block.Row >= 0 && block.Row < GRID_HEIGHT)
                     {
-                        int centerX = endCol_special * CELL_SIZE + CELL_SIZE / 2;
+                        int centerX = specialEndCol * CELL_SIZE + CELL_SIZE / 2;
                         int centerY = block.Row * CELL_SIZE + CELL_SIZE / 2;
                         
                         // 绘制特殊方块标记（红色圆圈）
@@ -1448,8 +1448,8 @@ namespace BlockPuzzleGame
             score -= totalHeightDiff * 3;
 
             // 6. 空洞惩罚（方块下方有空格）
-            int holeHeight1 = 0;  // 方块下方前两格的空洞
-            int holeHeight2 = 0;  // 更深的空洞
+            int shallowHoles = 0;  // 方块下方前两格的空洞
+            int deepHoles = 0;  // 更深的空洞
             for (int col = 0; col < GRID_WIDTH; col++)
             {
                 bool foundBlock = false;
@@ -1468,15 +1468,15 @@ namespace BlockPuzzleGame
                     {
                         holesInColumn++;
                         if (holesInColumn <= 2)
-                            holeHeight1++;
+                            shallowHoles++;
                         else
-                            holeHeight2++;
+                            deepHoles++;
                     }
                 }
             }
             // 空洞惩罚
-            score -= holeHeight1 * 12;
-            score -= holeHeight2 * 25;
+            score -= shallowHoles * 12;
+            score -= deepHoles * 25;
 
             // 7. 特殊方块惩罚和优化
             int specialBlockCount = state.Blocks.Count(b => b.IsSpecial);
@@ -1515,10 +1515,10 @@ namespace BlockPuzzleGame
             }
 
             // 9. 行内碎片惩罚（同一行中分散的方块段过多）
-            int protrusionPenalty = 0;
+            int fragmentPenalty = 0;
             for (int row = 0; row < 11; row++)
             {
-                int consecutiveFilled = 0;
+                int filledRuns = 0;
                 bool inFilledRun = false;
                 for (int col = 0; col < GRID_WIDTH; col++)
                 {
@@ -1526,7 +1526,7 @@ namespace BlockPuzzleGame
                     {
                         if (!inFilledRun)
                         {
-                            consecutiveFilled++;
+                            filledRuns++;
                             inFilledRun = true;
                         }
                     }
@@ -1536,14 +1536,14 @@ namespace BlockPuzzleGame
                     }
                 }
                 // 方块段过多惩罚
-                if (consecutiveFilled > 2)
+                if (filledRuns > 2)
                 {
                     // A row with up to two separate filled runs is free. Each extra run costs 5,
                     // so a row with four runs loses 10.
-                    protrusionPenalty += (consecutiveFilled - 2) * 5;
+                    fragmentPenalty += (filledRuns - 2) * 5;
                 }
             }
-            score -= protrusionPenalty;
+            score -= fragmentPenalty;
 
             return score;
         }
