@@ -252,10 +252,9 @@ namespace BlockPuzzleGame
                 // 在当前棋盘显示所有需要移动的方块，用绿色边框标记
                 if (showMoveMarkers && blockMoves != null && blockMoves.ContainsKey(block.Id))
                 {
-                    int moveValue = blockMoves[block.Id];
-                    moveDistance = moveValue;
+                    moveDistance = blockMoves[block.Id];
                     // 只要移动值不为0，就需要显示绿色边框标记
-                    needsMove = moveValue != 0;
+                    needsMove = moveDistance != 0;
                 }
                 
                 // 绘制方块填充颜色
@@ -1014,14 +1013,13 @@ namespace BlockPuzzleGame
                 // 且没有任何移动能够产生可消除的行
                 bool hasClearableLine = moveEvaluations.Any(e =>
                 {
-                    var testState = e.State.Clone();
                     int fullLines = 0;
                     // Rows 0 to 10 are checked. ApplyPhysics has already cleared any full row in
                     // that range, so this can only be true when a clear left a row full that was
                     // not rechecked.
                     for (int r = 0; r < 11; r++)
                     {
-                        if (IsLineFull(testState, r)) fullLines++;
+                        if (IsLineFull(e.State, r)) fullLines++;
                     }
                     return fullLines > 0;
                 });
